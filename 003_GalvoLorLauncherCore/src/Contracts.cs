@@ -36,7 +36,7 @@ public static class GameRunner
 
     /// <summary>Setzt Ticket + API in der Umgebung, startet das Spiel.</summary>
     public static Process Start(string installDir, BuildManifest manifest, LaunchInfo launch, string apiBase, string? extraArgs = null,
-                                IDictionary<string, string>? extraEnv = null)
+                                Dictionary<string, string>? extraEnv = null)
     {
         var exe = Path.Combine(installDir, manifest.Executable.Replace('/', Path.DirectorySeparatorChar));
         if (!File.Exists(exe)) throw new FileNotFoundException("Spiel nicht gefunden – bitte reparieren.", exe);

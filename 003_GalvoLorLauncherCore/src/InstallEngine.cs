@@ -187,9 +187,9 @@ public sealed class InstallEngine(HubApi api)
                     else
                     {
                         tasks.Enqueue(DownloadAsync(buildId, c, gate, ct));
-                        // Counts the bytes sent over the network: the compressed size when C == 1,
-                        // otherwise the raw size.
-                        downloaded += c.C == 1 ? c.Cs : c.S;
+                        // Counts the bytes sent over the network: the stored size C, which is the
+                        // compressed size when Cs == 1 and the raw size otherwise.
+                        downloaded += c.C;
                     }
                 }
                 byte[] data = await tasks.Dequeue();
@@ -340,7 +340,7 @@ public sealed class InstallEngine(HubApi api)
                 {
                     await ThrottleAsync(c.S, ct);
                     byte[] wire = await api.Http.GetByteArrayAsync($"api/launcher/builds/{buildId}/chunks/{c.H}", ct);
-                    byte[] data = c.C == 1 ? Chunker.Decompress(wire, c.S) : wire;
+                    byte[] data = c.Cs == 1 ? Chunker.Decompress(wire, c.S) : wire;
                     if (data.Length != c.S || ChunkHash.Of(data) != c.H)
                         throw new InvalidDataException("Chunk-Prüfsumme falsch");
                     return data;

@@ -76,7 +76,10 @@ public sealed class LauncherClient : IDisposable
     public async Task<UserInfo> MeAsync() =>
         As<UserInfo>(await Api.GetAsync("api/me"));
 
-    public async Task<UserInfo> UpdateMeAsync(string displayName, string language) =>
+    /// <summary>
+    /// A null field is sent as null and stays as it is on the hub.
+    /// </summary>
+    public async Task<UserInfo> UpdateMeAsync(string? displayName = null, string? language = null) =>
         As<UserInfo>(await Api.PatchAsync("api/me", new { displayName, language }));
 
     public Task LogoutAsync() => Api.PostAsync("api/me/logout", null);

@@ -80,7 +80,7 @@ public sealed class RelayAgent : IAsyncDisposable
                 try { agent._local = NewUdp(new IPEndPoint(IPAddress.Loopback, p)); agent.LocalPort = p; break; } catch (SocketException) { }
             if (agent._local == null) throw new IOException("Kein freier lokaler UDP-Port für das Relay.");
         }
-        // The receive loop must run before Hello, because HelloOk and HelloNo are delivered only
+        // The receive loop must run before Hello, because HelloOk and HelloErr are delivered only
         // through RelayLoop.
         _ = Task.Run(agent.RelayLoop);
         await agent.HelloAsync(ct);
@@ -129,17 +129,17 @@ public sealed class RelayAgent : IAsyncDisposable
                 // Channel is set before the result is signalled so HelloAsync logs and returns
                 // with the assigned channel.
                 case RelayProtocol.Kind.HelloOk: Channel = ch; _helloTcs?.TrySetResult(true); continue;
-                case RelayProtocol.Kind.HelloNo: _helloTcs?.TrySetResult(false); continue;
+                case RelayProtocol.Kind.HelloErr: _helloTcs?.TrySetResult(false); continue;
                 case RelayProtocol.Kind.Pong:
                     _lastPong = Environment.TickCount64;
                     // Pong echoes the ping payload after a 4-byte header; the eight bytes at
                     // offset 4 are the Stopwatch timestamp sent in PingLoop.
                     if (r.Buffer.Length >= 12) RttMs = (Stopwatch.GetTimestamp() - BitConverter.ToInt64(r.Buffer, 4)) * 1000.0 / Stopwatch.Frequency;
                     continue;
-                case RelayProtocol.Kind.PeerJoined:
+                case RelayProtocol.Kind.PeerJoin:
                     if (_isHost) { GetChannel(ch); Log?.Invoke($"Mitspieler auf Kanal {ch} verbunden"); }
                     continue;
-                case RelayProtocol.Kind.PeerLeft:
+                case RelayProtocol.Kind.PeerGone:
                     if (_isHost && _channels.TryRemove(ch, out var hc)) { hc.Sock.Dispose(); Log?.Invoke($"Mitspieler auf Kanal {ch} getrennt"); }
                     continue;
                 // BytesDown counts the whole frame including the 4-byte header, and the payload

@@ -118,9 +118,9 @@ public static class SocialApi
 
     /// <summary>
     /// Both cursors are sent every time; the returned LastMessageId is meant to become the next
-    /// sinceMessage.
+    /// sinceMessage. The defaults ask for no messages and no notifications, only the current state.
     /// </summary>
-    public static async Task<SocialSync> SyncAsync(this LauncherClient c, long sinceMessage, long sinceNotification)
+    public static async Task<SocialSync> SyncAsync(this LauncherClient c, long sinceMessage = long.MaxValue, long sinceNotification = long.MaxValue)
         => As<SocialSync>(await c.Api.GetAsync($"api/social/sync?sinceMessage={sinceMessage}&sinceNotification={sinceNotification}"));
     public static Task SetStatusAsync(this LauncherClient c, string status) => c.Api.PostAsync("api/social/status", new { status });
     /// <summary>
