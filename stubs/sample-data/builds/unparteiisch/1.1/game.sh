@@ -13,8 +13,7 @@ if [[ "$GALVOLOR_LOBBY" == *'"host":true'* ]]; then
 elif [[ "$GALVOLOR_LOBBY" =~ \"travel\":\"([0-9.]+):([0-9]+) ]]; then
   exec 3<>"/dev/udp/${BASH_REMATCH[1]}/${BASH_REMATCH[2]}"
   printf 'ping\n' >&3
-  read -r -t 5 answer <&3
-  echo "answer: $answer" >> "$log"
+  echo "answer: $(timeout 5 dd bs=1400 count=1 <&3 2>/dev/null)" >> "$log"
 fi
 for a in "$@"; do
   if [[ "$a" == "-crash" ]]; then
