@@ -360,7 +360,7 @@ void Downloads(){var panel=Card("Download-Zentrale");panel.Children.Add(Text("Sp
   // No selection is saved as 0, which means no limit.
   panel.Children.Add(Action("Limit speichern",()=>{AppState.Settings.DownloadLimitMbps=(int)(limit.SelectedItem??0);AppState.Save();MainWindow.Instance.ShowToast("Limit gespeichert.",false);return Task.CompletedTask;}));
  var rows=new StackPanel();panel.Children.Add(rows);
- Task Refresh(){rows.Children.Clear();foreach(var op in GameOps.All.Where(x=>x.Kind!=GameOpKind.None).ToArray()){var progress=op.Progress;rows.Children.Add(Text(op.Slug+" · "+op.Kind));
+ Task Refresh(){rows.Children.Clear();foreach(var op in GameOps.All.Where(x=>x.Kind!=OpKind.None).ToArray()){var progress=op.Progress;rows.Children.Add(Text(op.Slug+" · "+op.Kind));
    if(progress is not null){rows.Children.Add(Text($"{AppState.Bytes(progress.BytesDone)} / {AppState.Bytes(progress.BytesTotal)} · {AppState.Bytes((long)progress.BytesPerSecond)}/s"));
     // The remaining time is clamped at 0 seconds. It is shown only at a positive speed, which
     // avoids dividing by zero.
@@ -377,7 +377,7 @@ void Saves() { var panel=Card("Unparteiisch · Spielstand-Sicherung");
  automatic.Click+=(_,_)=>{AppState.Settings.AutoSaveBackup=automatic.IsChecked==true;AppState.Save();};panel.Children.Add(automatic);
  // Backup refuses while the game runs or a download is active, so files are not copied in the
  // middle of a write.
- panel.Children.Add(Action("Jetzt sichern",async()=>{var operation=GameOps.Get("unparteiisch");if(operation.Kind!=GameOpKind.None)throw new IOException("Spiel oder Download ist aktiv.");
+ panel.Children.Add(Action("Jetzt sichern",async()=>{var operation=GameOps.Get("unparteiisch");if(operation.Kind!=OpKind.None)throw new IOException("Spiel oder Download ist aktiv.");
   var backup=await SaveBackups.CreateAsync("unparteiisch");MainWindow.Instance.ShowToast(backup is null?"Keine Spielstände an den bekannten Speicherorten gefunden.":"Spielstände gesichert.",false);await Load();}));
  // Only the first 30 backups from the list are shown.
  foreach(var file in SaveBackups.List("unparteiisch").Take(30)){var row=new WrapPanel();row.Children.Add(Text(File.GetLastWriteTime(file).ToString("dd.MM.yyyy HH:mm:ss")+" · "+AppState.Bytes(new FileInfo(file).Length)));

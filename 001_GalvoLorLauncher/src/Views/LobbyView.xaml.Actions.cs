@@ -82,8 +82,9 @@ public partial class LobbyView
         if (d is not { State: "Starting" or "InGame" } || d.MatchCount == _startedMatch)
             return;
         var g = _games.FirstOrDefault(x => x.Slug == d.Game);
-        // Only round-based games are launched from the lobby; for other kinds nothing starts here.
-        if (g == null || GameOps.Get(g.Slug).Kind != RunKind.RoundBased) return;
+        // The match starts only while the game's op is idle; during an install or another run nothing
+        // starts here.
+        if (g == null || GameOps.Get(g.Slug).Kind != OpKind.None) return;
         // Recorded before the launch so polls arriving during the asynchronous start do not launch
         // a second time.
         _startedMatch = d.MatchCount;

@@ -206,7 +206,7 @@ public partial class LobbyView : UserControl
         if (_lobby == null) return;
         var body = new StackPanel();
         body.Children.Add(new TextBlock { Text = Loc.S("lobby.invite"), Margin = new Thickness(0, 0, 0, 10) });
-        await SocialService.Refresh();
+        await SocialService.SyncAsync();
         // Only friends who are not offline and not already members are offered; presence is
         // refreshed first so the list is current.
         var online = (SocialService.State?.Friends ?? [])

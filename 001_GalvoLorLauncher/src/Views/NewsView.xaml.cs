@@ -23,7 +23,7 @@ public partial class NewsView : UserControl
         {
             // Requests news in the current UI language; a language change only shows after the
             // view reloads.
-            var items = await AppState.Client.NewsAsync(language: Loc.I.Lang);
+            var items = await AppState.Client.NewsAsync(null, Loc.I.Lang);
             // An empty list shows only the muted placeholder; the loop below then adds nothing.
             if (items.Count == 0)
                 List.Children.Add(new TextBlock { Text = Loc.S("news.empty"), Style = (Style)FindResource("MutedText") });
