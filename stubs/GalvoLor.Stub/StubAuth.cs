@@ -50,7 +50,7 @@ public sealed partial class StubServer
             var a = new Account
             {
                 Email = email, DisplayName = name, Language = c.Str("language") ?? "de", Salt = RandomNumberGenerator.GetBytes(16),
-                FriendCode = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 6), PrivacyVersion = c.Str("build"),
+                FriendCode = NewCode(6), PrivacyVersion = c.Str("build"),
             };
             a.PasswordHash = Hash(password, a.Salt);
             foreach (var g in _data.Grants.Where(g => string.Equals(g.Email, email, StringComparison.OrdinalIgnoreCase)))

@@ -1,5 +1,4 @@
 // Stand-in hub: lobbies from creation to a started match, with relay tokens for the stand-in relay.
-using System.Security.Cryptography;
 using GalvoLor.Shared;
 
 namespace GalvoLor.Stub;
@@ -85,7 +84,7 @@ public sealed partial class StubServer
             NeedAccess(c.User, g);
             var l = new Lobby
             {
-                Code = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 6), Game = g,
+                Code = NewCode(6), Game = g,
                 Channel = ChannelOf(g, c.Str("channel")).Name, Name = c.Str("name")?.Trim() is { Length: > 0 } n ? n : g.Name,
                 IsPublic = c.Flag("isPublic") ?? false, MaxPlayers = Math.Clamp((int)(c.Num("maxPlayers") ?? 8), 1, 64),
             };

@@ -115,7 +115,8 @@ public sealed partial class StubServer : IAsyncDisposable
         File.WriteAllText(file, $"To: {to}\nSubject: {subject}\n\n{code}\n");
     }
 
-    static string NewCode() => RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 8);
+    /// <summary>Mail, friend and lobby codes: letters and digits that are not easily mixed up.</summary>
+    static string NewCode(int length = 8) => RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", length);
 
     public async ValueTask DisposeAsync()
     {

@@ -10,6 +10,14 @@ namespace GalvoLor.Tests;
 [Collection("hub")]
 public class GameJobTests(HubFixture hub)
 {
+    /// <summary>Bit rot: bytes change while size and write time stay, so only a hash notices.</summary>
+    static void Damage(string path)
+    {
+        var stamp = File.GetLastWriteTimeUtc(path);
+        using (var fs = File.OpenWrite(path)) { fs.Position = 1000; fs.Write(new byte[16]); }
+        File.SetLastWriteTimeUtc(path, stamp);
+    }
+
     [Fact]
     public async Task Install_update_repair_and_uninstall()
     {
@@ -27,9 +35,7 @@ public class GameJobTests(HubFixture hub)
         Assert.True(update.BytesDownloaded < 2 << 20, $"downloaded {update.BytesDownloaded}");
 
         var pak = Path.Combine(dir, "Content", "data.pak");
-        var stamp = File.GetLastWriteTimeUtc(pak);
-        using (var fs = File.OpenWrite(pak)) { fs.Position = 1000; fs.Write(new byte[16]); }
-        File.SetLastWriteTimeUtc(pak, stamp);
+        Damage(pak);
         var (quick, _) = await HubFixture.InstallAsync(c, dir, "beta");
         Assert.Equal(0, quick.FilesWritten);
         var (repair, _) = await HubFixture.InstallAsync(c, dir, "beta", repair: true);
@@ -46,10 +52,7 @@ public class GameJobTests(HubFixture hub)
         using var c = await hub.SignUpAsync("ada@example.test", "Ada");
         var dir = hub.NewDir("corrupt");
         await HubFixture.InstallAsync(c, dir, "stable");
-        var pak = Path.Combine(dir, "Content", "data.pak");
-        var stamp = File.GetLastWriteTimeUtc(pak);
-        using (var fs = File.OpenWrite(pak)) { fs.Position = 10; fs.Write(new byte[16]); }
-        File.SetLastWriteTimeUtc(pak, stamp);
+        Damage(Path.Combine(dir, "Content", "data.pak"));
         var readme = File.ReadAllText(Path.Combine(dir, "Content", "readme.txt"));
 
         await Assert.ThrowsAsync<InvalidDataException>(() => HubFixture.InstallAsync(c, dir, "beta"));
