@@ -168,7 +168,7 @@ public sealed partial class StubServer
             NeedOpen(l);
             if (c.Str("name")?.Trim() is { Length: > 0 } name) l.Name = name;
             if (c.Flag("isPublic") is { } pub) l.IsPublic = pub;
-            if (c.Body.TryGetProperty("options", out var o) && o.ValueKind == System.Text.Json.JsonValueKind.Object)
+            if (c.Prop("options") is { ValueKind: System.Text.Json.JsonValueKind.Object } o)
                 foreach (var p in o.EnumerateObject().Where(p => l.Game.Options.Any(x => x.Key == p.Name)))
                     l.Options[p.Name] = p.Value.GetBoolean();
             l.Revision++;

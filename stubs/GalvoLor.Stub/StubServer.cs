@@ -23,9 +23,11 @@ public sealed class Fail(int status, string code, string message) : Exception(me
 public sealed record Call(HttpContext Http, JsonElement Body, Account? Me)
 {
     public Account User => Me ?? throw new Fail(401, "unauthorized", "Not signed in.");
-    public string? Str(string name) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-    public bool? Flag(string name) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : null;
-    public double? Num(string name) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+    /// <summary>A field of the body; undefined when the body is no object or lacks it.</summary>
+    public JsonElement Prop(string name) => Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(name, out var v) ? v : default;
+    public string? Str(string name) => Prop(name) is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
+    public bool? Flag(string name) => Prop(name) is { ValueKind: JsonValueKind.True or JsonValueKind.False } v ? v.GetBoolean() : null;
+    public double? Num(string name) => Prop(name) is { ValueKind: JsonValueKind.Number } v ? v.GetDouble() : null;
     public Guid? Id(string name) => Guid.TryParse(Str(name), out var g) ? g : null;
     public string Route(string name) => (string)Http.Request.RouteValues[name]!;
     public Guid RouteId(string name = "id") => Guid.TryParse(Route(name), out var g) ? g : throw new Fail(404, "not-found", "Unknown id.");
