@@ -1,5 +1,7 @@
-// Stand-in hub: accounts, sign-in with bearer tokens, mail codes, profile and the privacy notice.
+// Stand-in hub: accounts with roles, sign-in with bearer tokens and two-factor codes (TOTP), mail codes,
+// profile, password, data export, account deletion and the privacy notice.
 using System.Security.Cryptography;
+using OtpNet;
 
 namespace GalvoLor.Stub;
 
@@ -20,12 +22,26 @@ public sealed partial class StubServer
 
     static byte[] Hash(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32);
 
+    static bool PasswordIs(Account a, string? password) => CryptographicOperations.FixedTimeEquals(a.PasswordHash, Hash(password ?? "", a.Salt));
+
+    static string NewPassword(string? password) =>
+        password is { Length: >= 8 } ? password : throw new Fail(400, "invalid", "The password needs 8 characters or more.");
+
+    /// <summary>A 6-digit code of 30 s steps for the Base32 secret, one step of clock drift allowed.</summary>
+    static bool TotpMatches(string secret, string? code) =>
+        new Totp(Base32Encoding.ToBytes(secret)).VerifyTotp(code?.Trim() ?? "", out _, VerificationWindow.RfcSpecifiedNetworkDelay);
+
+    void SignOut(Account a)
+    {
+        foreach (var t in _tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) _tokens.Remove(t);
+    }
+
     Account? ByEmail(string? email) => _accounts.FirstOrDefault(a => string.Equals(a.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     static object UserJson(Account a) => new
     {
         id = a.Id, email = a.Email, displayName = a.DisplayName, language = a.Language,
-        role = "user", emailVerified = a.EmailVerified, totpEnabled = false,
+        role = a.Role, emailVerified = a.EmailVerified, totpEnabled = a.Totp is not null,
     };
 
     void SendVerification(Account a)
@@ -51,6 +67,7 @@ public sealed partial class StubServer
             {
                 Email = email, DisplayName = name, Language = c.Str("language") ?? "de", Salt = RandomNumberGenerator.GetBytes(16),
                 FriendCode = NewCode(6), PrivacyVersion = c.Str("build"),
+                Role = _data.Staff.FirstOrDefault(s => string.Equals(s.Key, email, StringComparison.OrdinalIgnoreCase)).Value ?? "User",
             };
             a.PasswordHash = Hash(password, a.Salt);
             foreach (var g in _data.Grants.Where(g => string.Equals(g.Email, email, StringComparison.OrdinalIgnoreCase)))
@@ -63,9 +80,14 @@ public sealed partial class StubServer
         Map("POST", "/api/auth/login", c =>
         {
             var a = ByEmail(c.Str("email"));
-            if (a is null || !CryptographicOperations.FixedTimeEquals(a.PasswordHash, Hash(c.Str("password") ?? "", a.Salt)))
+            if (a is null || !PasswordIs(a, c.Str("password")))
                 throw new Fail(401, "invalid-credentials", "Email or password is wrong.");
             if (!a.EmailVerified) throw new Fail(403, "unverified", "Please confirm your email first.");
+            if (a.Totp is { } secret)
+            {
+                if (string.IsNullOrEmpty(c.Str("totp"))) return new { requires2fa = true };
+                if (!TotpMatches(secret, c.Str("totp"))) throw new Fail(401, "invalid-totp", "The two-factor code is wrong.");
+            }
             var token = B64Token();
             _tokens[token] = a;
             return new { token, user = UserJson(a), requires2fa = false };
@@ -97,11 +119,10 @@ public sealed partial class StubServer
 
         Map("POST", "/api/auth/reset-password", c =>
         {
-            var password = c.Str("password") ?? "";
-            if (password.Length < 8) throw new Fail(400, "invalid", "The password needs 8 characters or more.");
+            var password = NewPassword(c.Str("password"));
             if (!_resetCodes.Remove(c.Str("code")?.Trim() ?? "", out var a)) throw new Fail(400, "invalid-code", "The code is not valid.");
             a.PasswordHash = Hash(password, a.Salt);
-            foreach (var t in _tokens.Where(t => t.Value == a).Select(t => t.Key).ToList()) _tokens.Remove(t);
+            SignOut(a);
             return null;
         }, auth: false);
 
@@ -124,6 +145,48 @@ public sealed partial class StubServer
             return null;
         });
 
+        Map("POST", "/api/me/password", c =>
+        {
+            if (!PasswordIs(c.User, c.Str("currentPassword"))) throw WrongPassword();
+            c.User.PasswordHash = Hash(NewPassword(c.Str("newPassword")), c.User.Salt);
+            return null;
+        });
+
+        Map("POST", "/api/me/2fa/setup", c => new { secret = c.User.PendingTotp = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20)) });
+
+        Map("POST", "/api/me/2fa/enable", c =>
+        {
+            if (c.User.PendingTotp is not { } secret || !TotpMatches(secret, c.Str("code")))
+                throw new Fail(400, "invalid-code", "The code does not match the key.");
+            (c.User.Totp, c.User.PendingTotp) = (secret, null);
+            return null;
+        });
+
+        Map("GET", "/api/me/export", c =>
+        {
+            var me = c.User;
+            return new
+            {
+                account = UserJson(me), social = new { me.FriendCode, me.Status, me.Bio, me.AvatarColor, me.AllowFriendRequests, me.PrivacyVersion, access = me.Access },
+                friends = _accounts.Where(a => Friends(me.Id, a.Id)).Select(Person),
+                messages = _messages.Where(m => m.FromId == me.Id || m.ToId == me.Id),
+                attempts = _attempts.Where(a => a.User == me).Select(a => new { challenge = a.Challenge.Id, a.Challenge.Title, a.Score, a.Grade }),
+            };
+        });
+
+        Map("POST", "/api/me/delete", c =>
+        {
+            var me = c.User;
+            if (!PasswordIs(me, c.Str("password"))) throw WrongPassword();
+            if (CurrentLobby(me) is { } lobby) Leave(lobby, me);
+            _friends.RemoveWhere(f => f.Item1 == me.Id || f.Item2 == me.Id);
+            _requests.RemoveAll(r => r.From == me.Id || r.To == me.Id);
+            _blocks.RemoveWhere(b => b.By == me.Id || b.Whom == me.Id);
+            SignOut(me);
+            _accounts.Remove(me);
+            return null;
+        });
+
         Map("GET", "/api/community/privacy", c => new { version = c.User.PrivacyVersion });
 
         Map("POST", "/api/community/privacy", c =>
@@ -134,6 +197,8 @@ public sealed partial class StubServer
             return new { version };
         });
     }
+
+    static Fail WrongPassword() => new(403, "wrong-password", "The password is wrong.");
 
     static string B64Token() => GalvoLor.Shared.B64Url.Encode(RandomNumberGenerator.GetBytes(32));
 }

@@ -9,6 +9,8 @@ public sealed class HubData
     public List<HubGrant> Codes { get; set; } = [];
     public List<HubNews> News { get; set; } = [];
     public List<HubChallenge> Challenges { get; set; } = [];
+    /// <summary>Email → role (<c>Admin</c>, <c>Support</c>) of the staff accounts; everyone else is <c>User</c>.</summary>
+    public Dictionary<string, string> Staff { get; set; } = new();
 }
 
 public sealed class HubGame
@@ -83,6 +85,10 @@ public sealed class Account
     public string AvatarColor { get; set; } = "#B6F23A";
     public bool AllowFriendRequests { get; set; } = true;
     public string? PrivacyVersion { get; set; }
+    public string Role { get; set; } = "User";
+    /// <summary>The Base32 TOTP secret of an account with two-factor sign-in; the pending one waits for its first code.</summary>
+    public string? Totp { get; set; }
+    public string? PendingTotp { get; set; }
     /// <summary>Game slug → access type.</summary>
     public Dictionary<string, string> Access { get; } = new();
 }

@@ -34,6 +34,25 @@ public class HubJobTests(HubFixture hub)
     }
 
     [Fact]
+    public async Task Two_factor_sign_in_asks_for_the_code_and_checks_it()
+    {
+        using var c = await hub.SignUpAsync("hal@example.test", "Hal");
+        var secret = (await c.Api.PostAsync("api/me/2fa/setup")).GetProperty("secret").GetString()!;
+        var totp = new OtpNet.Totp(OtpNet.Base32Encoding.ToBytes(secret));
+        await c.Api.PostAsync("api/me/2fa/enable", new { code = totp.ComputeTotp() });
+
+        using var device = new LauncherClient(hub.Server.BaseUrl);
+        var asked = await device.LoginAsync("hal@example.test", "secret-pass", null);
+        Assert.Equal((true, null), (asked.Requires2fa, asked.Token));
+        Assert.Equal(401, (await Assert.ThrowsAsync<HubApiException>(device.MeAsync)).Status);
+        var wrong = (int.Parse(totp.ComputeTotp()) + 500000) % 1000000;
+        Assert.Equal(401, (await Assert.ThrowsAsync<HubApiException>(() => device.LoginAsync("hal@example.test", "secret-pass", wrong.ToString("D6")))).Status);
+        var signedIn = await device.LoginAsync("hal@example.test", "secret-pass", totp.ComputeTotp());
+        Assert.NotNull(signedIn.Token);
+        Assert.True((await device.MeAsync()).TotpEnabled);
+    }
+
+    [Fact]
     public async Task Library_news_and_redeem()
     {
         using var c = await hub.SignUpAsync("eve@example.test", "Eve");
