@@ -168,9 +168,11 @@ public sealed partial class StubServer
             return new
             {
                 account = UserJson(me), social = new { me.FriendCode, me.Status, me.Bio, me.AvatarColor, me.AllowFriendRequests, me.PrivacyVersion, access = me.Access },
+                profile = me.Profile,
                 friends = _accounts.Where(a => Friends(me.Id, a.Id)).Select(Person),
                 messages = _messages.Where(m => m.FromId == me.Id || m.ToId == me.Id),
                 attempts = _attempts.Where(a => a.User == me).Select(a => new { challenge = a.Challenge.Id, a.Challenge.Title, a.Score, a.Grade }),
+                posts = _posts.Where(p => p.Owner == me).Select(p => new { p.Id, p.Kind, p.Title, p.Body, p.Status, p.StartsAt }),
             };
         });
 
@@ -182,6 +184,7 @@ public sealed partial class StubServer
             _friends.RemoveWhere(f => f.Item1 == me.Id || f.Item2 == me.Id);
             _requests.RemoveAll(r => r.From == me.Id || r.To == me.Id);
             _blocks.RemoveWhere(b => b.By == me.Id || b.Whom == me.Id);
+            LeaveRooms(me);
             SignOut(me);
             _accounts.Remove(me);
             return null;

@@ -11,7 +11,12 @@ public sealed class HubData
     public List<HubChallenge> Challenges { get; set; } = [];
     /// <summary>Email → role (<c>Admin</c>, <c>Support</c>) of the staff accounts; everyone else is <c>User</c>.</summary>
     public Dictionary<string, string> Staff { get; set; } = new();
+    public List<HubGoal> Weekly { get; set; } = [];
 }
+
+/// <summary>A weekly goal of the community hub's home page: <c>Counts</c> is <c>starts</c> (game starts) or
+/// <c>attempts</c> (challenge attempts) of the current week.</summary>
+public sealed class HubGoal { public string Title { get; set; } = ""; public string Counts { get; set; } = "starts"; public int Goal { get; set; } = 1; public string Badge { get; set; } = ""; }
 
 public sealed class HubGame
 {
@@ -91,7 +96,40 @@ public sealed class Account
     public string? PendingTotp { get; set; }
     /// <summary>Game slug → access type.</summary>
     public Dictionary<string, string> Access { get; } = new();
+    public Profile Profile { get; } = new();
 }
+
+/// <summary>The community hub profile; <c>Visibility</c> is <c>private</c>, <c>friends</c> or <c>public</c>.</summary>
+public sealed class Profile
+{
+    public string About = "", Favorite = "", Visibility = "friends", Character = "0,0,0,0", Picture = "";
+    public bool ShowStats, ReadReceipts = true;
+}
+
+/// <summary>A community post: <c>event</c>, <c>idea</c>, <c>feedback</c> or <c>devlog</c>.</summary>
+public sealed class Post
+{
+    public Guid Id { get; } = Guid.NewGuid();
+    public required Account Owner;
+    public string Kind = "", Title = "", Body = "", Image = "", Status = "open";
+    public DateTimeOffset? StartsAt;
+    public HashSet<Account> Votes { get; } = [];
+    public HashSet<Account> Participants { get; } = [];
+}
+
+/// <summary>A group chat: members with their acceptance and read mark (the id of the last message read).</summary>
+public sealed class Room
+{
+    public Guid Id { get; } = Guid.NewGuid();
+    public required Account Owner;
+    public string Name = "";
+    public Dictionary<Account, RoomMember> Members { get; } = new();
+    public List<RoomLine> Messages { get; } = [];
+}
+
+public sealed class RoomMember { public bool Accepted; public long ReadThrough; }
+
+public sealed record RoomLine(long Id, Guid UserId, string Name, string Text, DateTimeOffset At);
 
 public sealed class Lobby
 {
@@ -115,7 +153,7 @@ public sealed class LobbyMember { public required Account User; public string Ro
 
 public sealed record LobbyLine(long Id, string Name, string Text, bool System, DateTimeOffset At);
 
-public sealed class Attempt { public Guid Id { get; } = Guid.NewGuid(); public required HubChallenge Challenge; public required Account User; public double? Score; public double? Grade; }
+public sealed class Attempt { public Guid Id { get; } = Guid.NewGuid(); public required HubChallenge Challenge; public required Account User; public double? Score; public double? Grade; public DateTimeOffset At = DateTimeOffset.UtcNow; }
 
 public sealed class Message { public long Id; public Guid FromId; public Guid ToId; public string Text = ""; public DateTimeOffset At; public bool Read; }
 

@@ -1,5 +1,5 @@
 // Stand-in hub: launcher status, library with per-account access, redeem codes, manifests, chunks,
-// launch tickets, news and crash reports.
+// launch tickets (each a recorded game start), news and crash reports.
 using System.Text.Json;
 using GalvoLor.Shared;
 
@@ -76,6 +76,7 @@ public sealed partial class StubServer
                 Kid = "stub", Device = c.Str("deviceId") ?? "", User = c.User.Id.ToString(), Build = ch.BuildId.ToString(),
                 Iat = now.ToUnixTimeSeconds(), Exp = now.AddMinutes(15).ToUnixTimeSeconds(),
             }, TicketKey);
+            _starts.Add((c.User, g.Slug, now));
             return new { ticket, expiresAt = now.AddMinutes(15) };
         });
 

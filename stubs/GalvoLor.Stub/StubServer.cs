@@ -81,6 +81,7 @@ public sealed partial class StubServer : IAsyncDisposable
         server.MapLobbies();
         server.MapChallenges();
         server.MapSocial();
+        server.MapCommunity();
         await app.StartAsync();
         server.BaseUrl = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return server;
