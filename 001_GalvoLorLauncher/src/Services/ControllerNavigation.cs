@@ -8,7 +8,8 @@ using System.Windows.Threading;
 namespace GalvoLor.Launcher.Services;
 
 /// <summary>Controller mode: while it is on, the first game controller (XInput) moves the keyboard
-/// focus with the d-pad or left stick and clicks the focused control with A.</summary>
+/// focus with the d-pad or left stick and clicks the focused control with A, while the launcher is the
+/// active window.</summary>
 public static class ControllerNavigation
 {
     private const ushort DpadUp = 0x0001, DpadDown = 0x0002, DpadLeft = 0x0004, DpadRight = 0x0008, ButtonA = 0x1000;
@@ -57,7 +58,8 @@ public static class ControllerNavigation
         // Only newly pressed buttons act, so holding one moves or clicks once.
         var pressed = (ushort)(buttons & ~_previous);
         _previous = buttons;
-        if (pressed == 0) return;
+        // Presses only act while the launcher is the active window, not while a game has the focus.
+        if (pressed == 0 || !MainWindow.Instance.IsActive) return;
         var focused = Keyboard.FocusedElement as UIElement;
         if (focused is null)
         {
@@ -70,9 +72,10 @@ public static class ControllerNavigation
         else if ((pressed & DpadRight) != 0) focused.MoveFocus(new TraversalRequest(FocusNavigationDirection.Right));
         else if ((pressed & ButtonA) != 0)
         {
+            // As a mouse click does: a toggle flips (a radio button checks), then Click is raised.
             if (focused is RadioButton radio) radio.IsChecked = true;
             else if (focused is ToggleButton toggle) toggle.IsChecked = toggle.IsChecked != true;
-            else if (focused is ButtonBase button) button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            if (focused is ButtonBase button) button.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
     }
 }

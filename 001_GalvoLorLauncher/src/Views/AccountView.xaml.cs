@@ -66,13 +66,14 @@ public partial class AccountView : UserControl
         panel.Children.Add(code);
         var d = await MainWindow.Instance.Dialog(Loc.S("acc.twofa"), Loc.S("acc.twofaKey"), panel,
             ("cancel", Loc.S("dlg.cancel"), "Ghost"), ("ok", Loc.S("dlg.confirm"), "Primary"));
-        // Only a confirmed dialog enables two-factor login; cancelling returns without a toast
-        // because Try shows its message only after f completes.
+        // Only a confirmed dialog enables two-factor login and shows the toast; cancelling returns
+        // without either.
         if (d != "ok") return;
         await AppState.Client.Api.PostAsync("api/me/2fa/enable", new { code = code.Text.Trim() });
         // Reloading hides the enable button once the server reports TOTP as enabled.
         await LoadAsync();
-    }, Loc.S("acc.twofaOn"));
+        MainWindow.Instance.ShowToast(Loc.S("acc.twofaOn"));
+    });
 
     async void Export_Click(object s, RoutedEventArgs e) => await Try(async () =>
     {

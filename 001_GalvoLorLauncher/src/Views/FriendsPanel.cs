@@ -649,8 +649,8 @@ namespace GalvoLor.Launcher.Views
                         string label = r.Relation switch
                         { "friend" => Loc.S("fr.isFriend"), "outgoing" => Loc.S("fr.waiting"),
                           "incoming" => Loc.S("fr.accept"), _ => Loc.S("fr.send") };
-                        Button add = new() { Content = label, Height = 30, Style = S(r.Relation is null or "incoming" ? "Primary" : "BtnBase"), Padding = new Thickness(10, 0, 10, 0) };
-                        add.IsEnabled = r.Relation is null or "incoming";
+                        Button add = new() { Content = label, Height = 30, Style = S(r.Relation is null or "none" or "incoming" ? "Primary" : "BtnBase"), Padding = new Thickness(10, 0, 10, 0) };
+                        add.IsEnabled = r.Relation is null or "none" or "incoming";
                         // uid is captured per row so each button acts on its own search result.
                         var uid = r.UserId;
                         add.Click += async (_, _) =>

@@ -308,7 +308,7 @@ public partial class LibraryView : System.Windows.Controls.UserControl
         (string label, bool enabled) action;
         if (op.Kind == OpKind.Running) action = (Loc.S("lib.running"), false);
         else if (op.Kind == OpKind.Starting) action = (Loc.S("lib.starting"), false);
-        else if (op.Kind is OpKind.Install or OpKind.Repair)
+        else if (op.Kind is OpKind.Install or OpKind.Repair or OpKind.Queued)
             action = (op.Progress is { BytesTotal: > 0 } p ? $"{p.BytesDone * 100 / p.BytesTotal} %" : "…", false);
         else if (!a.CanPlay && a.Code != "not-started") action = (Loc.S("lib.locked"), false);
         else if (ch?.BuildId is null) action = (Loc.S("lib.noBuild"), false);
@@ -318,7 +318,7 @@ public partial class LibraryView : System.Windows.Controls.UserControl
 
         ActionBtn.Content = action.label;
         ActionBtn.IsEnabled = action.enabled;
-        ProgressPanel.Visibility = op.Kind is OpKind.Install or OpKind.Repair ? Visibility.Visible : Visibility.Collapsed;
+        ProgressPanel.Visibility = op.Kind is OpKind.Install or OpKind.Repair or OpKind.Queued ? Visibility.Visible : Visibility.Collapsed;
         InfoPanel.Visibility = ProgressPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         if (op.Progress is { } pr)
         {
