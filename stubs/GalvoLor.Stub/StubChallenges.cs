@@ -9,11 +9,16 @@ public sealed partial class StubServer
 
     static bool Active(HubChallenge ch) => ch.StartsAt <= DateTimeOffset.UtcNow && DateTimeOffset.UtcNow < ch.EndsAt;
 
-    /// <summary>Each player's best scored attempt, best first.</summary>
-    List<Attempt> Ranking(HubChallenge ch) => _attempts
-        .Where(a => a.Challenge == ch && (a.Score ?? a.Grade) is not null)
-        .GroupBy(a => a.User).Select(g => g.MaxBy(a => a.Score ?? a.Grade)!)
-        .OrderByDescending(a => a.Score ?? a.Grade).ToList();
+    /// <summary>Each player's best scored attempt, best first: grades (metric <c>grade</c>, lower is
+    /// better) lowest first, scores highest first.</summary>
+    List<Attempt> Ranking(HubChallenge ch)
+    {
+        var sign = ch.Metric == "grade" ? -1 : 1;
+        return _attempts
+            .Where(a => a.Challenge == ch && (a.Score ?? a.Grade) is not null)
+            .GroupBy(a => a.User).Select(g => g.MaxBy(a => sign * (a.Score ?? a.Grade))!)
+            .OrderByDescending(a => sign * (a.Score ?? a.Grade)).ToList();
+    }
 
     static object Row(Attempt a, int rank, Account me) => new { rank, name = a.User.DisplayName, score = a.Score, grade = a.Grade, me = a.User == me };
 
@@ -38,7 +43,7 @@ public sealed partial class StubServer
         {
             var ranking = Ranking(ChallengeOf(c));
             var mine = ranking.FindIndex(a => a.User == c.User);
-            return new { top = ranking.Take(10).Select((a, i) => Row(a, i + 1, c.User)), mine = mine < 0 ? null : Row(ranking[mine], mine + 1, c.User) };
+            return new { top = ranking.Take(20).Select((a, i) => Row(a, i + 1, c.User)), mine = mine < 0 ? null : Row(ranking[mine], mine + 1, c.User) };
         });
 
         Map("POST", "/api/challenges/{id}/attempt", c =>

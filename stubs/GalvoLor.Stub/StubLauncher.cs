@@ -34,7 +34,7 @@ public sealed partial class StubServer
 
     void MapLauncher()
     {
-        Map("GET", "/api/launcher/status", _ => new { launcherVersion = _data.LauncherVersion, serverTime = DateTimeOffset.UtcNow }, auth: false);
+        Map("GET", "/api/launcher/status", _ => new { launcherVersion = _data.LauncherVersion }, auth: false);
 
         Map("GET", "/api/launcher/library", c => new { games = _data.Games.Select(g => GameJson(g, c.User)) });
 

@@ -202,7 +202,7 @@ public sealed partial class StubServer
             {
                 User = c.User.Id.ToString(), Build = l.Version ?? "", Room = room, Match = match,
                 Role = m.Host ? "host" : "member", Exp = DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds(),
-            }, RelayKey);
+            }, _relayKey);
             return new
             {
                 lobbyId = l.Id, isHost = m.Host, channel = Relay.ChannelFor(room + "/" + match, c.User.Id.ToString(), m.Host),

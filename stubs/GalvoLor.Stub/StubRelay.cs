@@ -19,7 +19,6 @@ public sealed class StubRelay : IAsyncDisposable
     {
         public required IPEndPoint Ep;
         public required string Group;
-        public required string User;
         public int Channel;
         public bool Host;
         public long LastSeen = Environment.TickCount64;
@@ -84,7 +83,7 @@ public sealed class StubRelay : IAsyncDisposable
                 return;
             }
             var group = p.Room + "/" + p.Match;
-            var peer = new Peer { Ep = from, Group = group, User = p.User, Host = p.Role == "host" };
+            var peer = new Peer { Ep = from, Group = group, Host = p.Role == "host" };
             peer.Channel = ChannelFor(group, p.User, peer.Host);
             foreach (var stale in _peers.Values.Where(x => x.Group == group && x.Channel == peer.Channel && !x.Ep.Equals(from)).ToList())
                 _peers.Remove(stale.Ep);

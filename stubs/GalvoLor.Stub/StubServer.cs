@@ -49,7 +49,7 @@ public sealed partial class StubServer : IAsyncDisposable
     public string CrashDir => Path.Combine(_options.StateDir, "crashes");
     /// <summary>The key that signs launch tickets, made at start; its public half checks them.</summary>
     public ECDsa TicketKey { get; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    public byte[] RelayKey { get; } = RandomNumberGenerator.GetBytes(32);
+    readonly byte[] _relayKey = RandomNumberGenerator.GetBytes(32);
 
     StubServer(StubOptions options, WebApplication app)
     {
@@ -64,7 +64,7 @@ public sealed partial class StubServer : IAsyncDisposable
                 _builds.TryAdd(b.Id, b);
                 ch.BuildId = b.Id;
             }
-        Relay = new StubRelay(RelayKey, options.RelayPort);
+        Relay = new StubRelay(_relayKey, options.RelayPort);
         Directory.CreateDirectory(Outbox);
         Directory.CreateDirectory(CrashDir);
     }

@@ -15,6 +15,9 @@ public sealed partial class StubServer
     bool Friends(Guid a, Guid b) => _friends.Contains((a, b)) || _friends.Contains((b, a));
     bool Blocked(Guid a, Guid b) => _blocks.Contains((a, b)) || _blocks.Contains((b, a));
 
+    /// <summary>What friends see: offline (also when invisible), ingame while the lobby's match runs, else the status.</summary>
+    string Presence(Account a) => !Online(a) || a.Status == "invisible" ? "offline" : CurrentLobby(a)?.State == "InGame" ? "ingame" : a.Status;
+
     static object Person(Account a) => new { userId = a.Id, name = a.DisplayName, friendCode = a.FriendCode, avatarColor = a.AvatarColor };
 
     void Notify(Account to, string kind, string text, Account from, string? reference = null) =>
@@ -57,8 +60,8 @@ public sealed partial class StubServer
                 friends = _accounts.Where(a => Friends(me.Id, a.Id)).Select(a => new
                 {
                     person = Person(a),
-                    presence = Online(a) && a.Status != "invisible" ? a.Status : "offline",
-                    game = (string?)null,
+                    presence = Presence(a),
+                    game = Presence(a) == "ingame" ? CurrentLobby(a)!.Game.Name : null,
                     lobby = CurrentLobby(a) is { } l ? new { l.Id, l.Name, l.Code, l.State, members = l.Members.Count, l.MaxPlayers } : null,
                     unread = mine.Count(m => m.FromId == a.Id && !m.Read),
                 }),
