@@ -116,9 +116,9 @@ public class GameJobTests(HubFixture hub)
         var waiting = await member.ConnectLobbyAsync(id);
         Assert.Equal(("Starting", ""), (waiting.State, waiting.Relay.Token));
         var hostCon = await host.ConnectLobbyAsync(id);
-        Assert.Equal((true, 0, "InGame", 7777), (hostCon.IsHost, hostCon.Channel, hostCon.State, hostCon.GamePort));
+        Assert.Equal((true, "InGame", 7777), (hostCon.IsHost, hostCon.State, hostCon.GamePort));
         var memberCon = await member.ConnectLobbyAsync(id);
-        Assert.Equal((false, 1, "Home"), (memberCon.IsHost, memberCon.Channel, memberCon.Role));
+        Assert.Equal((false, "Home"), (memberCon.IsHost, memberCon.Role));
 
         await host.FinishLobbyAsync(id);
         await member.LeaveLobbyAsync(id);

@@ -21,7 +21,8 @@ public class HubJobTests(HubFixture hub)
         var login = await c.LoginAsync("dora@example.test", "secret-pass", null);
         Assert.Equal("Dora", login.User!.DisplayName);
         Assert.True((await c.MeAsync()).EmailVerified);
-        Assert.Equal(("Dora", "en"), ((await c.UpdateMeAsync(language: "en")).DisplayName, "en"));
+        var english = await c.UpdateMeAsync(language: "en");
+        Assert.Equal(("Dora", "en"), (english.DisplayName, english.Language));
         var renamed = await c.UpdateMeAsync("Dora B.");
         Assert.Equal(("Dora B.", "en"), (renamed.DisplayName, renamed.Language));
 
@@ -56,7 +57,7 @@ public class HubJobTests(HubFixture hub)
     public async Task Library_news_and_redeem()
     {
         using var c = await hub.SignUpAsync("eve@example.test", "Eve");
-        var game = (await c.LibraryAsync()).Single();
+        var game = (await c.LibraryAsync()).Single(g => g.Slug == HubFixture.Game);
         Assert.False(game.Access.CanPlay);
         Assert.Equal("none", game.Access.Code);
         Assert.Equal(["stable", "beta"], game.Channels.Select(ch => ch.Name));
@@ -64,7 +65,7 @@ public class HubJobTests(HubFixture hub)
         Assert.Equal(403, (await Assert.ThrowsAsync<HubApiException>(() => c.ManifestAsync(HubFixture.Game, "stable"))).Status);
 
         Assert.Equal((HubFixture.Game, "Unparteiisch"), await c.RedeemAsync("UNPA-0001-TEST"));
-        Assert.True((await c.LibraryAsync()).Single().Access.CanPlay);
+        Assert.True((await c.LibraryAsync()).Single(g => g.Slug == HubFixture.Game).Access.CanPlay);
         Assert.Equal("code-used", (await Assert.ThrowsAsync<HubApiException>(() => c.RedeemAsync("UNPA-0001-TEST"))).Code);
         Assert.Equal(404, (await Assert.ThrowsAsync<HubApiException>(() => c.RedeemAsync("NOPE-NOPE"))).Status);
 
