@@ -338,7 +338,7 @@ public sealed class InstallEngine(HubApi api)
             {
                 try
                 {
-                    await ThrottleAsync(c.S, ct);
+                    await ThrottleAsync(c.C, ct);
                     byte[] wire = await api.Http.GetByteArrayAsync($"api/launcher/builds/{buildId}/chunks/{c.H}", ct);
                     byte[] data = c.Cs == 1 ? Chunker.Decompress(wire, c.S) : wire;
                     if (data.Length != c.S || ChunkHash.Of(data) != c.H)

@@ -130,7 +130,10 @@ public sealed class LauncherIpc : IAsyncDisposable
                 ? await RelayAgent.StartHostAsync(con.Relay.Host, con.Relay.Port, con.Relay.Token, con.GamePort)
                 : await RelayAgent.StartClientAsync(con.Relay.Host, con.Relay.Port, con.Relay.Token, 17777);
             agent.Log += m => Log?.Invoke(m);
-            _agents[lobbyId] = agent;
+            // Two requests for the same lobby may both start an agent; the one stored first is kept
+            // and the other closed.
+            var kept = _agents.GetOrAdd(lobbyId, agent);
+            if (kept != agent) { await agent.DisposeAsync(); agent = kept; }
             Log?.Invoke($"Relay für Lobby {lobbyId:N} geöffnet ({(con.IsHost ? "Host" : "Mitspieler")}).");
         }
         return new

@@ -83,7 +83,8 @@ public sealed class RelayAgent : IAsyncDisposable
         // The receive loop must run before Hello, because HelloOk and HelloErr are delivered only
         // through RelayLoop.
         _ = Task.Run(agent.RelayLoop);
-        await agent.HelloAsync(ct);
+        // A refused, unanswered or cancelled Hello closes the agent, so its sockets and loop end.
+        try { await agent.HelloAsync(ct); } catch { await agent.DisposeAsync(); throw; }
         // The member loop starts after Hello so the first game packets are not forwarded before a
         // channel is assigned.
         if (!host) _ = Task.Run(agent.LocalClientLoop);
