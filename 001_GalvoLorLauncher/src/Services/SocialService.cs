@@ -22,6 +22,11 @@ public static class SocialService
     /// simply skipped.
     /// </summary>
     private static bool _busy;
+    /// <summary>
+    /// Bumped by every Start, so a sync still awaiting a reply from before it drops that reply and
+    /// no longer blocks the new session's syncs.
+    /// </summary>
+    private static int _generation;
 
     public static SocialSync? State { get; private set; }
     public static readonly Dictionary<Guid, List<DirectMessageInfo>> Conversations = [];
@@ -38,6 +43,8 @@ public static class SocialService
 
     public static void Start()
     {
+        _generation++;
+        _busy = false;
         _lastMessageId = -1;
         _lastNotificationId = 0;
         Conversations.Clear();
@@ -58,9 +65,11 @@ public static class SocialService
     {
         if (_busy || AppState.User is null) return;
         _busy = true;
+        var generation = _generation;
         try
         {
             var sync = await SocialApi.SyncAsync(AppState.Client, _lastMessageId < 0 ? long.MaxValue : _lastMessageId, _lastNotificationId);
+            if (generation != _generation) return;
             var firstLoad = _lastMessageId < 0;
             foreach (var message in sync.Messages)
             {
@@ -93,7 +102,7 @@ public static class SocialService
             Changed?.Invoke();
         }
         catch { /* offline - keep the previous state */ }
-        finally { _busy = false; }
+        finally { if (generation == _generation) _busy = false; }
     }
 
     public static async Task<List<DirectMessageInfo>> ConversationAsync(Guid userId)

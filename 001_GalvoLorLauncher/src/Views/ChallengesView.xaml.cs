@@ -46,9 +46,13 @@ public partial class ChallengesView : UserControl
     private async Task LoadAsync()
     {
         if (_game == null) return;
+        var requested = _game;
         List<ChallengeInfo> list;
-        try { list = await OnlineApi.ChallengesAsync(AppState.Client, _game.Slug); }
+        try { list = await OnlineApi.ChallengesAsync(AppState.Client, requested.Slug); }
         catch (Exception ex) { MainWindow.Instance.ShowToast(ex.Message, true); return; }
+        // A reply for a tab that is no longer selected is dropped; that tab's own load draws the
+        // cards.
+        if (requested != _game) return;
         // Cards are cleared only after a successful fetch, so a failed request leaves the previous
         // list visible.
         List.Children.Clear();

@@ -121,8 +121,9 @@ Button Action(string title,Func<Task> action){var b=new Button{Content=title,Mar
  Padding=new Thickness(14,0,14,0),MinWidth=85,Height=AppState.Settings.ControllerMode?56:38,
  FontSize=AppState.Settings.ControllerMode?17:14};
  // The button is disabled while its action runs, so double clicks cannot send a request twice.
- // Errors are shown in the message line instead of crashing the dispatcher.
- b.Click+=async(_,_)=>{b.IsEnabled=false;try{await action();}catch(Exception ex){_message.Text=ex.Message;_message.Visibility=Visibility.Visible;}
+ // Errors are shown in the message line instead of crashing the dispatcher. A request cut off
+ // because the page changed meanwhile shows nothing, as in Load.
+ b.Click+=async(_,_)=>{b.IsEnabled=false;var serial=_loadSerial;try{await action();}catch(OperationCanceledException) when(serial!=_loadSerial){}catch(Exception ex){_message.Text=ex.Message;_message.Visibility=Visibility.Visible;}
   finally{b.IsEnabled=true;}};
  return b;}
 StackPanel Card(string title){var panel=new StackPanel();
@@ -230,8 +231,10 @@ async Task Profile(Guid id) {
  var data=await Get("profiles/"+id);var panel=Card(S(data,"name"));
  var search=Card("Spielerprofil öffnen");
  var query=Input(search,"Anzeigename oder Freundescode","",60);
- search.Children.Add(Action("Suchen",async()=>{foreach(var result in await SocialApi.SearchAsync(AppState.Client,query.Text.Trim()))
-  search.Children.Add(Action(result.Name,()=>ProfilePage(result.UserId)));}));
+ // Each search replaces the result buttons of the one before.
+ var results=new StackPanel();
+ search.Children.Add(Action("Suchen",async()=>{var found=await SocialApi.SearchAsync(AppState.Client,query.Text.Trim());results.Children.Clear();foreach(var result in found)
+  results.Children.Add(Action(result.Name,()=>ProfilePage(result.UserId)));}));search.Children.Add(results);
  // For a private profile the reply carries no profile block, so the method stops before reading
  // "profile".
  if(Flag(data,"hidden")) { panel.Children.Add(Text("Dieses Profil ist privat."));return; }

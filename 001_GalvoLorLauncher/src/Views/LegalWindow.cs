@@ -103,7 +103,7 @@ public sealed class LegalWindow : Window
         {
             var paragraph = new Paragraph { Margin=new(0,0,0,12), LineHeight=24 };
             if (element.Groups[1].Value.StartsWith("h", StringComparison.OrdinalIgnoreCase)) { paragraph.FontSize=20; paragraph.FontWeight=FontWeights.Bold; paragraph.Margin=new(0,12,0,10); }
-            if (element.Groups[1].Value == "li") paragraph.Inlines.Add(new Run("• "));
+            if (string.Equals(element.Groups[1].Value, "li", StringComparison.OrdinalIgnoreCase)) paragraph.Inlines.Add(new Run("• "));
             var text = element.Groups[2].Value; var position=0;
             foreach (Match link in Regex.Matches(text, "<a\\b[^>]*href=[\"']([^\"']+)[\"'][^>]*>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {

@@ -204,13 +204,15 @@ public partial class LobbyView : UserControl
     async void Invite_Click(object s, RoutedEventArgs e)
     {
         if (_lobby == null) return;
+        // The poll or a leave may clear _lobby while the dialog is built or open; this lobby stays.
+        var lobby = _lobby;
         var body = new StackPanel();
         body.Children.Add(new TextBlock { Text = Loc.S("lobby.invite"), Margin = new Thickness(0, 0, 0, 10) });
         await SocialService.SyncAsync();
         // Only friends who are not offline and not already members are offered; presence is
         // refreshed first so the list is current.
         var online = (SocialService.State?.Friends ?? [])
-            .Where(f => f.Presence != "offline" && _lobby.Members.All(m => m.UserId != f.Person.UserId))
+            .Where(f => f.Presence != "offline" && lobby.Members.All(m => m.UserId != f.Person.UserId))
             .ToList();
         if (online.Count == 0)
             body.Children.Add(new TextBlock
@@ -233,7 +235,7 @@ public partial class LobbyView : UserControl
             {
                 try
                 {
-                    await SocialApi.InviteAsync(AppState.Client, uid, _lobby!.Id);
+                    await SocialApi.InviteAsync(AppState.Client, uid, lobby.Id);
                     b.IsEnabled = false;
                     b.Content = Loc.S("fr.sent");
                 }

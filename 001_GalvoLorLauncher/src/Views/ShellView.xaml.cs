@@ -28,8 +28,9 @@ public partial class ShellView : UserControl
         FriendsHost.Content = new FriendsPanel();
         SocialService.Start();
         SizeChanged += (_, _) => LayoutFriends();
-        // Re-runs layout on a language change because the toggle text is localized.
-        Loc.I.PropertyChanged += (_, _) => LayoutFriends();
+        // Re-runs layout on a language change because the toggle text is localized. The handler is
+        // removed on Unloaded, so a discarded shell is not kept alive by Loc.
+        Loc.I.PropertyChanged += OnLanguageChanged;
         LayoutFriends();
 
         var u = AppState.User!;
@@ -41,12 +42,14 @@ public partial class ShellView : UserControl
         if (App.Embedded) NavLib.IsChecked = true;
         else NavHome.IsChecked = true;
         ControllerNavigation.Start();
-        Unloaded += (_, _) => { ControllerNavigation.Stop(); SocialService.Changed -= RefreshStatus; };
+        Unloaded += (_, _) => { ControllerNavigation.Stop(); SocialService.Changed -= RefreshStatus; Loc.I.PropertyChanged -= OnLanguageChanged; };
         // Unsubscribes before subscribing so repeated Loaded events never attach the handler
         // twice.
-        Loaded += (_, _) => { SocialService.Changed -= RefreshStatus; SocialService.Changed += RefreshStatus; RefreshStatus(); };
+        Loaded += (_, _) => { SocialService.Changed -= RefreshStatus; SocialService.Changed += RefreshStatus; Loc.I.PropertyChanged -= OnLanguageChanged; Loc.I.PropertyChanged += OnLanguageChanged; RefreshStatus(); };
         Loaded += async (_, _) => await RefreshAvatar();
     }
+
+    private void OnLanguageChanged(object? sender, PropertyChangedEventArgs args) => LayoutFriends();
 
     private void RefreshStatus()
     {
