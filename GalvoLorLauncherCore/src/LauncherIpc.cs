@@ -184,11 +184,7 @@ public sealed class LauncherIpc : IAsyncDisposable
             Encoding.UTF8.GetString(buf, headerEnd + 4, Math.Max(0, Math.Min(have, bodyLen))));
     }
 
-    private static int IndexOf(byte[] b, int len, ReadOnlySpan<byte> pat)
-    {
-        var span = b.AsSpan(0, len);
-        return span.IndexOf(pat);
-    }
+    private static int IndexOf(byte[] b, int len, ReadOnlySpan<byte> pat) => b.AsSpan(0, len).IndexOf(pat);
 
     private static async Task RespondAsync(NetworkStream s, int status, object body)
     {

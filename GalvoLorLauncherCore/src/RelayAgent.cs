@@ -135,7 +135,7 @@ public sealed class RelayAgent : IAsyncDisposable
                     _lastPong = Environment.TickCount64;
                     // Pong echoes the ping payload after a 4-byte header; the eight bytes at
                     // offset 4 are the Stopwatch timestamp sent in PingLoop.
-                    if (r.Buffer.Length >= 12) RttMs = (Stopwatch.GetTimestamp() - BitConverter.ToInt64(r.Buffer, 4)) * 1000.0 / Stopwatch.Frequency;
+                    if (r.Buffer.Length >= 12) RttMs = (Stopwatch.GetTimestamp() - BitConverter.ToInt64(r.Buffer, RelayProtocol.HeaderSize)) * 1000.0 / Stopwatch.Frequency;
                     continue;
                 case RelayProtocol.Kind.PeerJoin:
                     if (_isHost) { GetChannel(ch); Log?.Invoke($"Mitspieler auf Kanal {ch} verbunden"); }
@@ -145,7 +145,7 @@ public sealed class RelayAgent : IAsyncDisposable
                     continue;
                 // BytesDown counts the whole frame including the 4-byte header, and the payload
                 // starts after that header.
-                case RelayProtocol.Kind.Data: Interlocked.Add(ref BytesDown, r.Buffer.Length); data = r.Buffer.AsMemory(4); break;
+                case RelayProtocol.Kind.Data: Interlocked.Add(ref BytesDown, r.Buffer.Length); data = r.Buffer.AsMemory(RelayProtocol.HeaderSize); break;
                 default: continue;
             }
             try

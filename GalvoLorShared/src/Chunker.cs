@@ -79,8 +79,7 @@ public static class Chunker
                 fileSha.AppendData(raw);
                 // The chunk shares the buffer; its bytes are overwritten once the caller asks for
                 // the next chunk.
-                var chunk = new Chunk(ChunkHash.Of(raw), buf, cut);
-                yield return chunk;
+                yield return new Chunk(ChunkHash.Of(raw), buf, cut);
                 int rest = filled - cut;
                 // Leftover bytes move to the front so the next round continues scanning where this
                 // cut ended.
