@@ -20,7 +20,7 @@ public sealed class ComputerStatus
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
 
-    private static long _idle, _busy;
+    private static long _idle, _total;
 
     public string Read()
     {
@@ -28,8 +28,8 @@ public sealed class ComputerStatus
         if (GetSystemTimes(out var idle, out var kernel, out var user))
         {
             // Kernel time includes idle time.
-            long total = kernel + user, idleDelta = idle - _idle, totalDelta = total - _busy;
-            (_idle, _busy) = (idle, total);
+            long total = kernel + user, idleDelta = idle - _idle, totalDelta = total - _total;
+            (_idle, _total) = (idle, total);
             if (totalDelta > 0) parts.Add($"CPU {100.0 * (totalDelta - idleDelta) / totalDelta:0} %");
         }
         var memory = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };

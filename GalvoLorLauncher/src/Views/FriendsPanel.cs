@@ -381,12 +381,12 @@ namespace GalvoLor.Launcher.Views
             actions.Children.Add(more);
             DockPanel.SetDock(actions, Dock.Right);
             row.Children.Add(actions);
-            var row2 = PersonRow(f.Person, PresenceText(f),
+            var personRow = PersonRow(f.Person, PresenceText(f),
                 f.Presence == "ingame" ? B("Info") : null, f.Presence, f.Unread);
-            row2.ToolTip = T("Profil ansehen", "View profile");
-            row2.MouseLeftButtonUp += (_, _) => ShellView.Instance?.OpenProfile(f.Person.UserId);
-            row2.ContextMenu = FriendMenu(f);
-            row.Children.Add(row2);
+            personRow.ToolTip = T("Profil ansehen", "View profile");
+            personRow.MouseLeftButtonUp += (_, _) => ShellView.Instance?.OpenProfile(f.Person.UserId);
+            personRow.ContextMenu = FriendMenu(f);
+            row.Children.Add(personRow);
             stack.Children.Add(row);
             // The join button appears only for an open lobby that still has a free slot. For
             // example, 3/4 members shows it, 4/4 hides it.

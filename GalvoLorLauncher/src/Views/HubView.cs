@@ -263,8 +263,8 @@ async Task Profile(Guid id) {
   // "a,b,c,d".
   select.SelectionChanged+=(_,_)=>{ appearance[index]=select.SelectedIndex;preview.Content=AvatarArt.Create(string.Join(',',appearance),picture);};
   appearancePanel.Children.Add(select);}
- var imageParty=new WrapPanel();panel.Children.Add(imageParty);
- imageParty.Children.Add(Action("Profilbild wählen",()=>{
+ var imageActions=new WrapPanel();panel.Children.Add(imageActions);
+ imageActions.Children.Add(Action("Profilbild wählen",()=>{
   var dlg=new Microsoft.Win32.OpenFileDialog{Filter="Bilder|*.png;*.jpg;*.jpeg",Title="Eigenes Profilbild auswählen"};
   if(dlg.ShowDialog()!=true)return Task.CompletedTask;
   // Files over 10 MB (10*1024*1024 = 10485760 bytes) are refused before decoding. The exception
@@ -280,7 +280,7 @@ async Task Profile(Guid id) {
   preview.Content=AvatarArt.Create(string.Join(',',appearance),picture);return Task.CompletedTask;
  }));
  // An empty picture string makes the avatar fall back to the drawn character.
- imageParty.Children.Add(Action("Charakter als Profilbild",()=>{picture="";preview.Content=AvatarArt.Create(string.Join(',',appearance),picture);return Task.CompletedTask;}));
+ imageActions.Children.Add(Action("Charakter als Profilbild",()=>{picture="";preview.Content=AvatarArt.Create(string.Join(',',appearance),picture);return Task.CompletedTask;}));
  var visibility=new ComboBox{ItemsSource=new[]{"private","friends","public"},SelectedItem=S(p,"visibility","friends"),Margin=new Thickness(0,0,0,14)};
  panel.Children.Add(Text("Profil sichtbar für: private = nur ich · friends = Freunde · public = angemeldete Nutzer",12));panel.Children.Add(visibility);
  var showStats=new CheckBox{Content="Spielstatistiken im freigegebenen Profil anzeigen",IsChecked=Flag(p,"showStats"),Margin=new Thickness(0,0,0,12)};
@@ -314,7 +314,7 @@ async Task Posts(string kind){ string title=kind switch{"event"=>"Gemeinsame Spi
   panel.Children.Add(Action(kind=="feedback"?"Feedback senden":"Veröffentlichen",async()=>{DateTimeOffset? parsedDate=null;
    // The entry is read as local time and sent as UTC. For example, 01.06.2025 19:00 at UTC+2 is
    // sent as 17:00Z.
-   if(dateBox is not null) { if(!DateTime.TryParseExact(dateBox.Text,"dd.MM.yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out var event_))throw new IOException("Datum bitte als TT.MM.JJJJ HH:mm eingeben.");parsedDate=new DateTimeOffset(event_).ToUniversalTime(); }
+   if(dateBox is not null) { if(!DateTime.TryParseExact(dateBox.Text,"dd.MM.yyyy HH:mm",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out var localStart))throw new IOException("Datum bitte als TT.MM.JJJJ HH:mm eingeben.");parsedDate=new DateTimeOffset(localStart).ToUniversalTime(); }
    await Post("posts",new{kind,title=name.Text,body=body.Text,startsAt=parsedDate,image});await Load();}));}
  var data=await Get("posts?kind="+kind);
  foreach(var post in data.EnumerateArray()){var card=Card(S(post,"title"));card.Children.Add(Text(S(post,"body")));card.Children.Add(Text("Status: "+S(post,"status"),12));

@@ -324,8 +324,8 @@ public partial class LibraryView : System.Windows.Controls.UserControl
         {
             Progress.Value = pr.BytesTotal > 0 ? (double)pr.BytesDone / pr.BytesTotal : 0;
             ProgressText.Text = Loc.S("lib.phase." + pr.Phase) + (pr.BytesTotal > 0 ? "  " + AppState.Bytes(pr.BytesDone) + " / " + AppState.Bytes(pr.BytesTotal) : "");
-            var big = pr.BytesPerSecond > 0 && pr.Phase == InstallPhase.Downloading ? " · " + AppState.Bytes((long)pr.BytesPerSecond) + "/s" : "";
-            ProgressSub.Text = $"{pr.FilesDone}/{pr.FilesTotal}{big}  {pr.CurrentFile}";
+            var speed = pr.BytesPerSecond > 0 && pr.Phase == InstallPhase.Downloading ? " · " + AppState.Bytes((long)pr.BytesPerSecond) + "/s" : "";
+            ProgressSub.Text = $"{pr.FilesDone}/{pr.FilesTotal}{speed}  {pr.CurrentFile}";
         }
         RepairBtn.IsEnabled = st is not null && !busy;
         UninstallBtn.IsEnabled = st is not null && !busy;
