@@ -14,7 +14,7 @@ namespace GalvoLor.Launcher;
 public partial class MainWindow : Window
 {
     /// <summary>The notices version an account must have confirmed before the shell opens.</summary>
-    private const string NoticesVersion = "2026-10-23-hub2";
+    public const string NoticesVersion = "2026-10-23-hub2";
 
     public static MainWindow Instance { get; private set; } = null!;
 

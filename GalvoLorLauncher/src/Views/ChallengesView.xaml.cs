@@ -28,8 +28,7 @@ public partial class ChallengesView : UserControl
         foreach (var g in _games)
         {
             var rb = new RadioButton { Content = g.Name, Style = (Style)FindResource("Seg"), GroupName = "ch-game" };
-            // A per-iteration copy so each tab's handler binds its own game.
-            var game = g; rb.Checked += async (_, _) => { _game = game; await LoadAsync(); };
+            rb.Checked += async (_, _) => { _game = g; await LoadAsync(); };
             GameTabs.Children.Add(rb);
         }
         // Checking the first tab fires its Checked handler, which sets _game and loads that game's

@@ -40,7 +40,7 @@ public sealed class ConsentView : UserControl
             accept.IsEnabled = false;
             try
             {
-                await AppState.Client.Api.PostAsync("api/community/privacy", new { version = "2026-10-23-hub2", privacy = true, terms = true });
+                await AppState.Client.Api.PostAsync("api/community/privacy", new { version = MainWindow.NoticesVersion, privacy = true, terms = true });
                 // The main area opens only after the post succeeds; any exception leaves the user
                 // on this screen with the error shown.
                 MainWindow.Instance.ShowShell();

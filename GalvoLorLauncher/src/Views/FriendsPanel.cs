@@ -76,7 +76,6 @@ namespace GalvoLor.Launcher.Views
             var card = new DockPanel { Margin = new Thickness(18, 18, 18, 12) };
             var chrome = new StackPanel();
             chrome.Children.Add(_heading);
-            _search.ToolTip = T("Freunde nach Namen oder Spiel suchen", "Search friends by name or game");
             _search.ToolTip = T("Suche nach Name oder Spiel", "Search by name or game");
             var searchFrame = new Grid { Margin = new Thickness(0, 8, 0, 10) };
             _search.Margin = new Thickness(0);
@@ -428,8 +427,7 @@ namespace GalvoLor.Launcher.Views
                 return Task.CompletedTask;
             });
             // Invite is offered only when this user is currently in a lobby.
-            var myLobby = ShellView.Instance?.CurrentLobbyId;
-            if (myLobby is { } lobby)
+            if (ShellView.Instance?.CurrentLobbyId is { } lobby)
             {
                 Add(Loc.S("fr.invite"), async () =>
                 {
@@ -742,9 +740,9 @@ namespace GalvoLor.Launcher.Views
             StackPanel content = new();
             // "chat" is the preset reason, which matches the radio button that starts out checked.
             string reason = "chat";
-            foreach (var (key, label) in new[] { ("chat","chat"), ("name","name"), ("cheating","cheating"), ("other","other") })
+            foreach (var key in new[] { "chat", "name", "cheating", "other" })
             {
-                RadioButton rb = new() { Content = Loc.S("rep." + label), Style = S("Seg"), GroupName = "rep", IsChecked = key == "chat", Margin = new Thickness(0, 0, 0, 6) };
+                RadioButton rb = new() { Content = Loc.S("rep." + key), Style = S("Seg"), GroupName = "rep", IsChecked = key == "chat", Margin = new Thickness(0, 0, 0, 6) };
                 rb.Checked += (_, _) => reason = key;
                 content.Children.Add(rb);
             }

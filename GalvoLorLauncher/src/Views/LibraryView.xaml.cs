@@ -101,15 +101,13 @@ public partial class LibraryView : System.Windows.Controls.UserControl
             stack.Children.Add(new System.Windows.Controls.TextBlock { Text = StatusLine(g, installed), FontSize = 12,
                 Foreground = (Brush)FindResource(g.Access.CanPlay ? "Muted" : "Danger"), Margin = new Thickness(20, 2, 0, 0) });
             row.Child = stack;
-            // Copied into a local so each row's click handler keeps its own game.
-            var game = g;
             row.MouseLeftButtonUp += (_, _) =>
             {
-                _sel = game;
+                _sel = g;
                 // The whole list is rebuilt so the highlight border and background move to the
                 // newly selected row.
                 BuildList();
-                Select(game);
+                Select(g);
             };
             GameList.Children.Add(row);
         }

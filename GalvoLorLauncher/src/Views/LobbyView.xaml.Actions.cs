@@ -183,13 +183,12 @@ public partial class LobbyView
                 IsEnabled = open && !taken,
                 Margin = new Thickness(0, 0, 0, 6),
             };
-            var role = r;
             rb.Checked += async (_, _) =>
             {
                 // Rebuilding the room sets IsChecked to the current role and fires Checked;
                 // without this check each redraw would resend the role.
-                if (me?.Role == role) return;
-                await Act(() => OnlineApi.SetRoleAsync(AppState.Client, d.Id, role));
+                if (me?.Role == r) return;
+                await Act(() => OnlineApi.SetRoleAsync(AppState.Client, d.Id, r));
             };
             Roles.Children.Add(rb);
         }

@@ -93,10 +93,9 @@ public partial class LobbyView : UserControl
         foreach (var g in _games)
         {
             var rb = new RadioButton { Content = g.Name, Style = (Style)FindResource("Seg"), GroupName = "lobby-game" };
-            var game = g;
             rb.Checked += async (_, _) =>
             {
-                _game = game;
+                _game = g;
                 await RefreshListAsync();
             };
             GameTabs.Children.Add(rb);
